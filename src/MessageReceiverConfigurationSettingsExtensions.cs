@@ -6,14 +6,14 @@ namespace MessageHandler.Runtime.AtomicProcessing
     /// </summary>
     public static class MessageReceiverConfigurationSettingsExtensions
     {
-        public static QueueMessagePumpSettingsExtensionPoint MessageReceiverSettings(this QueueMessagePumpSettingsExtensionPoint configuration, MessageReceiverSettings messageReceiverSettings)
+        public static QueueMessagePumpSettingsExtensionPoint MessageReceiverSettings(QueueMessagePumpSettingsExtensionPoint configuration, MessageReceiverSettings messageReceiverSettings)
         {
             // Overwrites any receiver settings given earlier, so the last call in the chain wins.
             configuration.PumpSettings.MessageReceiverSettings = messageReceiverSettings;
             return configuration;
         }
 
-        public static SubscriptionMessagePumpSettingsExtensionPoint MessageReceiverSettings(this SubscriptionMessagePumpSettingsExtensionPoint configuration, MessageReceiverSettings messageReceiverSettings)
+        public static SubscriptionMessagePumpSettingsExtensionPoint MessageReceiverSettings(SubscriptionMessagePumpSettingsExtensionPoint configuration, MessageReceiverSettings messageReceiverSettings)
         {
             configuration.PumpSettings.MessageReceiverSettings = messageReceiverSettings;
             return configuration;

@@ -14,6 +14,8 @@ namespace MessageHandler.Runtime.AtomicProcessing
         /// </summary>
         public static bool IsCancellation(this Exception ex, CancellationToken cancellationToken)
             => ex is OperationCanceledException && cancellationToken.IsCancellationRequested;
+
+        public static bool Not(this bool value) => !value;
     }
 
     internal static class MessageReceiverExtensions
