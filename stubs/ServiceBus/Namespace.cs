@@ -91,16 +91,18 @@ public sealed class Namespace : IDisposable
                 stored.LockedBy = receiver;
                 _locked[lockToken] = (entity, stored);
                 receiver.Credit--;
+                // The sender's annotations (e.g. the partition key) stay, with the broker's added.
+                var annotations = new MessageAnnotations();
+                foreach (var (key, value) in stored.Message.MessageAnnotations?.Map ?? new Map())
+                    annotations[key] = value;
+                annotations[LockToken] = lockToken;
+                annotations[new Symbol("x-opt-sequence-number")] = stored.SequenceNumber;
+                annotations[new Symbol("x-opt-enqueued-time")] = stored.EnqueuedTime;
+                annotations[new Symbol("x-opt-locked-until")] = DateTime.UtcNow.AddMinutes(1);
                 receiver.Link.SendMessage(new Message
                 {
                     Header = new Header { DeliveryCount = stored.DeliveryCount },
-                    MessageAnnotations = new MessageAnnotations
-                    {
-                        [LockToken] = lockToken,
-                        [new Symbol("x-opt-sequence-number")] = stored.SequenceNumber,
-                        [new Symbol("x-opt-enqueued-time")] = stored.EnqueuedTime,
-                        [new Symbol("x-opt-locked-until")] = DateTime.UtcNow.AddMinutes(1)
-                    },
+                    MessageAnnotations = annotations,
                     Properties = stored.Message.Properties,
                     ApplicationProperties = stored.Message.ApplicationProperties,
                     BodySection = stored.Message.BodySection
