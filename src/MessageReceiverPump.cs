@@ -279,5 +279,7 @@ internal abstract class MessageReceiverPump : IPumpMessages
         // still hold slots when the semaphore is disposed.
         await _receiving!.ConfigureAwait(false);
         _semaphore?.Dispose();
+        await _receiver!.DisposeAsync().ConfigureAwait(false);
+        await _serviceBusClient!.DisposeAsync().ConfigureAwait(false);
     }
 }

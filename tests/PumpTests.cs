@@ -23,9 +23,9 @@ public class PumpTests(StandIn standIn) : IClassFixture<StandIn>
     /// <summary>
     /// Does the host's part: creates the pump from the settings the fluent calls chose, wires the
     /// handlers, starts it, waits until <paramref name="completions"/> messages are done, cancels the
-    /// start token and awaits Stop. The pump's client is closed then, so that it holds no locks.
+    /// start token and awaits Stop, and returns the pump's client.
     /// </summary>
-    static async Task Run(MessagePumpSettingsExtensionPoint pipeline, int completions, Func<MessageContext, Task> onMessage,
+    static async Task<ServiceBusClient> Run(MessagePumpSettingsExtensionPoint pipeline, int completions, Func<MessageContext, Task> onMessage,
         Func<RecoveryContext, Task>? onError = null, Func<AuditingContext, Task>? onAudit = null)
     {
         var pump = pipeline.PumpSettings.Create(pipeline.Settings, new ServiceContainer());
@@ -53,7 +53,7 @@ public class PumpTests(StandIn standIn) : IClassFixture<StandIn>
         await done.Task.WaitAsync(Timeout);
         cancellation.Cancel();
         await pump.Stop().WaitAsync(Timeout);
-        await client!.DisposeAsync();
+        return client!;
     }
 
     static int DeliveryCount(MessageContext context) => ((ServiceBusReceivedMessage)context.Raw!).DeliveryCount;
@@ -162,17 +162,14 @@ public class PumpTests(StandIn standIn) : IClassFixture<StandIn>
     }
 
     [Fact]
-    public async Task StopReturnsOnceTheStartTokenIsCancelled()
+    public async Task StopReturnsOnceTheStartTokenIsCancelledAndClosesTheClient()
     {
+        await standIn.Send("stopped", "last");
         var pipeline = Pipeline();
         pipeline.Queue("stopped", standIn.ConnectionString);
-        var pump = pipeline.PumpSettings.Create(pipeline.Settings, new ServiceContainer());
-        await pump.OnMessage(_ => Task.CompletedTask);
-        using var cancellation = new CancellationTokenSource();
 
-        await pump.Start(cancellation.Token);
-        cancellation.Cancel();
+        var client = await Run(pipeline, 1, _ => Task.CompletedTask);
 
-        await pump.Stop().WaitAsync(Timeout);
+        Assert.True(client.IsClosed);
     }
 }

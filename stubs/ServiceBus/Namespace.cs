@@ -249,6 +249,12 @@ public sealed class Namespace : IDisposable
             {
                 Credit = flowContext.Messages;
                 _owner.Deliver(Entity);
+                // A drain (the client sends one when it closes the link) takes back unused credit.
+                if (Link.IsDraining)
+                {
+                    Credit = 0;
+                    Link.CompleteDrain();
+                }
             }
         }
 
