@@ -116,7 +116,7 @@ internal abstract class MessageReceiverPump : IPumpMessages
 
             // Deliberately not awaited, so the loop can go on to claim the next slot. Receiving
             // releases the slot itself.
-            Receiving(cancellation);
+            _ = Receiving(cancellation);
         }
     }
 
@@ -124,7 +124,7 @@ internal abstract class MessageReceiverPump : IPumpMessages
     {
         try
         {
-            await Receive(cancellation!).ConfigureAwait(false);
+            await Receive(cancellation).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception.IsCancellation(cancellation))
         {
@@ -181,7 +181,7 @@ internal abstract class MessageReceiverPump : IPumpMessages
             }
             else
             {
-                _serverWaitTime = _pumpSettings!.MessageReceiverSettings.MaximumServerWaitTime;
+                _serverWaitTime = _pumpSettings.MessageReceiverSettings.MaximumServerWaitTime;
             }
 
             return;
@@ -192,7 +192,7 @@ internal abstract class MessageReceiverPump : IPumpMessages
 
         try
         {
-            await ProcessMessage(message!, cancellation).ConfigureAwait(false);
+            await ProcessMessage(message, cancellation).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception.IsCancellation(cancellation))
         {
