@@ -1,3 +1,4 @@
+using Azure.Messaging.ServiceBus;
 using Microsoft.Extensions.Logging;
 
 namespace MessageHandler.Runtime.AtomicProcessing;
@@ -10,7 +11,7 @@ internal class QueuePump : MessageReceiverPump
     public QueuePump(ILogger<QueuePump> logger)
         : base(logger)
     {
-        ReceiverFactory = (MessagePumpSettings messagePumpSettings, Azure.Messaging.ServiceBus.ServiceBusClient serviceBusClient) =>
+        ReceiverFactory = (MessagePumpSettings messagePumpSettings, ServiceBusClient serviceBusClient) =>
         {
             return serviceBusClient.CreateReceiver(messagePumpSettings.EntityName);
         };

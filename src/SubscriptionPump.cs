@@ -1,3 +1,4 @@
+using Azure.Messaging.ServiceBus;
 using Microsoft.Extensions.Logging;
 
 namespace MessageHandler.Runtime.AtomicProcessing;
@@ -10,7 +11,7 @@ internal class SubscriptionPump : MessageReceiverPump
     public SubscriptionPump(ILogger<SubscriptionPump> logger)
         : base(logger)
     {
-        ReceiverFactory = (MessagePumpSettings messagePumpSettings, Azure.Messaging.ServiceBus.ServiceBusClient serviceBusClient) =>
+        ReceiverFactory = (MessagePumpSettings messagePumpSettings, ServiceBusClient serviceBusClient) =>
         {
             // The cast requires the settings to be SubscriptionMessagePumpSettings.
             return serviceBusClient.CreateReceiver(messagePumpSettings.EntityName, ((SubscriptionMessagePumpSettings)messagePumpSettings).SubscriptionName);
